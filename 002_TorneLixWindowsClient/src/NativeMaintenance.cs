@@ -9,90 +9,6 @@ using System.Net.NetworkInformation;
 using TorneLix.WindowsClient;
 
 namespace TorneLix.WindowsClient {
-    internal sealed class UpdateDownload {
-        private readonly Func<string, HttpWebRequest> requestFactory;
-        private volatile bool cancelled;
-        private HttpWebRequest request;
-        internal UpdateDownload() : this(UpdateProtocol.Request) {}
-        internal UpdateDownload(Func<string, HttpWebRequest> factory) {
-            if (factory == null) throw new ArgumentNullException("factory");
-            requestFactory = factory;
-        }
-        internal void Cancel() { cancelled = true; HttpWebRequest current = request; if (current != null) current.Abort(); }
-        internal string Run(UpdateRelease release, Action<long> progress) {
-            string directory = UpdateCache.Create();
-            try {
-                if (cancelled) throw new OperationCanceledException();
-                var drive = new DriveInfo(Path.GetPathRoot(directory));
-                // Refuses to start unless the drive can hold three times the release size plus 50
-                // MiB. For a 20 MB release that means at least 110 MB free.
-                if (drive.AvailableFreeSpace < release.Bytes * 3 + 52428800L) throw new IOException("Insufficient disk space");
-                string candidate = Path.Combine(directory, "installer.part");
-                // The request is kept in a field so Cancel on another thread can abort it while
-                // GetResponse or Read is blocked.
-                request = requestFactory(release.Url);
-                // Checked again because Cancel may run before the request was stored, when it had
-                // nothing to abort.
-                if (cancelled) throw new OperationCanceledException();
-                DateTime deadline = DateTime.UtcNow.AddMinutes(10);
-                using (var response = (HttpWebResponse)request.GetResponse())
-                {
-                    // A missing length (-1) is accepted here. Size is then enforced while reading
-                    // and by VerifyFile.
-                    if (response.StatusCode != HttpStatusCode.OK ||
-                        (response.ContentLength >= 0 && response.ContentLength != release.Bytes))
-                        throw new IOException("Invalid download response");
-                    using (Stream source = response.GetResponseStream())
-                    using (var output = new FileStream(candidate, FileMode.CreateNew,
-                        FileAccess.ReadWrite, FileShare.None))
-                    {
-                        var buffer = new byte[65536];
-                        long total = 0; DateTime lastProgress = DateTime.MinValue;
-                        int count;
-                        while ((count = source.Read(buffer, 0, buffer.Length)) > 0) {
-                            if (cancelled) throw new OperationCanceledException();
-                            // The ten-minute deadline is checked only after a Read returns, so a
-                            // stalled read is limited by the request's own timeouts.
-                            if (DateTime.UtcNow > deadline) throw new IOException("Download timed out");
-                            total += count;
-                            // Checked before writing, so no more than the expected number of bytes
-                            // ever reaches disk.
-                            if (total > release.Bytes) throw new IOException("Download exceeds expected size");
-                            output.Write(buffer, 0, count);
-                            // Progress is reported at most once every 150 ms. The first chunk
-                            // always reports because lastProgress starts at MinValue.
-                            if (DateTime.UtcNow >= lastProgress) {
-                                progress(total);
-                                lastProgress = DateTime.UtcNow.AddMilliseconds(150);
-                            }
-                        }
-                        if (cancelled) throw new OperationCanceledException();
-                        // Flush(true) pushes the data to disk before verification reads the same
-                        // open handle.
-                        output.Flush(true);
-                        UpdateProtocol.VerifyFile(output, release);
-                        // A final report is always sent with the full total, even if the last
-                        // throttled report was skipped.
-                        progress(total);
-                    }
-                }
-                // The installer only gets its final name after verification, so a file named
-                // installer.exe has always passed VerifyFile.
-                File.Move(candidate, Path.Combine(directory, "installer.exe"));
-                File.WriteAllText(Path.Combine(directory, "release.json"), release.Envelope,
-                    new System.Text.UTF8Encoding(false));
-                return directory;
-            } catch {
-                // Any failure, including cancellation, deletes the whole cache directory. A
-                // cancellation is rethrown as OperationCanceledException, even if Abort surfaced
-                // as a WebException.
-                UpdateCache.Remove(directory);
-                if (cancelled) throw new OperationCanceledException();
-                throw;
-            } finally { request = null; }
-        }
-    }
-
     internal static class BuildInfo {
         internal const string Version = "0.2.0-beta.6";
         internal static string Hash(string arch, string fileName) {
@@ -182,7 +98,7 @@ internal static class InstallMaintenance {
             // Checks a proposed target folder, which need not exist yet. Exit code 0 means
             // acceptable, 1 means rejected.
             if (args.Length == 2 && args[0] == "--check-target") {
-                InstallPath.Check(args[1], false);
+                UpdateInstallPath.Check(args[1], false);
                 return 0;
             }
             // Exit code 2 means unrecognised arguments. 1 means the operation failed.
@@ -192,7 +108,7 @@ internal static class InstallMaintenance {
             // The running executable's own folder must pass the installed-folder checks before it
             // touches the service.
             string directory = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-            InstallPath.Check(directory, true);
+            UpdateInstallPath.Check(directory, true);
             // The whole ancestry is rejected if any level is a reparse point, so the path cannot
             // be redirected elsewhere.
             for (DirectoryInfo walk = new DirectoryInfo(directory); walk != null; walk = walk.Parent)

@@ -8,6 +8,10 @@ namespace TorneLix.WindowsClient {
         Verifying, Connected, Recovering, Stopping, Failed
     }
 
+    internal sealed class ApiRequest {}
+    internal sealed class ApiResponse {}
+    internal sealed class EngineConfig {}
+
     internal interface IApiTransport {
         ApiResponse Send(ApiRequest request);
         /// <summary>
