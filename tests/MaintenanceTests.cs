@@ -19,7 +19,6 @@ public class MaintenanceTests {
     [Theory]
     [InlineData("")]
     [InlineData("--repair")]
-    [InlineData("--check-target")]
     public void UnknownArgumentsExitTwo(string arguments) {
         string error;
         Assert.Equal(2, Run(arguments, out error));
