@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace TorneLix.WindowsClient {
     internal static class NativeAwgService {
-        private const string Name = "TorneLixNativeBeta";
+        internal const string Name = "TorneLixNativeBeta";
 
         [DllImport("advapi32.dll", SetLastError=true, CharSet=CharSet.Unicode)]
         private static extern IntPtr OpenSCManager(string machine, string database, uint access);

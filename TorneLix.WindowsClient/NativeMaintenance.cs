@@ -115,12 +115,12 @@ internal static class InstallMaintenance {
                 if ((walk.Attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("Unsafe installation path");
             if (mode == "--register") { NativeAwgService.EnsureRegistered(); return 0; }
 
-            const string service = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\TorneLixNativeBeta";
+            const string service = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\" + NativeAwgService.Name;
             // Service steps run only when a registration exists in the registry. Otherwise only
             // the profile cleanup below runs.
             if (Microsoft.Win32.Registry.GetValue(service, "ImagePath", null) != null) {
                 NativeAwgService.EnsureRegistered();
-                using (var controller = new ServiceController("TorneLixNativeBeta")) {
+                using (var controller = new ServiceController(NativeAwgService.Name)) {
                     if (controller.Status != ServiceControllerStatus.Stopped) {
                         // Stop is not sent again to a service already stopping. The 20-second wait
                         // throws on timeout, which aborts maintenance with exit code 1.
@@ -153,7 +153,7 @@ internal static class InstallMaintenance {
         IntPtr manager = OpenSCManager(null, null, 1);
         if (manager == IntPtr.Zero) throw new System.ComponentModel.Win32Exception();
         try {
-            IntPtr service = OpenService(manager, "TorneLixNativeBeta", 0x10000);
+            IntPtr service = OpenService(manager, NativeAwgService.Name, 0x10000);
             if (service == IntPtr.Zero) throw new System.ComponentModel.Win32Exception();
             try { if (!DeleteService(service)) throw new System.ComponentModel.Win32Exception(); }
             finally { CloseServiceHandle(service); }
