@@ -48,7 +48,7 @@ namespace TorneLix.WindowsClient {
 
         // Reports names only; never returns the raw connection metadata.
         internal static string[] Find() {
-            var result = new System.Collections.Generic.List<string>();
+            var result = new List<string>();
             try {
                 foreach (NetworkInterface card in NetworkInterface.GetAllNetworkInterfaces()) {
                     // This client's elevated tunnel adapter is skipped entirely.

@@ -341,8 +341,7 @@ namespace TorneLix.WindowsClient
 
         internal static void Validate(string path)
         {
-            string full = Path.GetFullPath(path);
-            string trimmed = full.TrimEnd('\\');
+            string trimmed = Path.GetFullPath(path).TrimEnd('\\');
             Guid id;
             // The cache must be a direct GUID-named child of Root. This stops Remove or Main from
             // acting on any other folder.
@@ -511,8 +510,7 @@ internal static class UpdateInstallPath
 
     internal static string Check(string path, bool installed)
     {
-        string full = Path.GetFullPath(path);
-        string trimmed = full.TrimEnd(Path.DirectorySeparatorChar);
+        string trimmed = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
         string root = Path.GetPathRoot(trimmed);
         // Rejects UNC paths, quotes, a bare drive root, and any further ':'. A quote would break
         // the quoted /DIR= and /LOG= arguments built in Main, and a ':' past the root would name
